@@ -1,0 +1,189 @@
+#region usings
+
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Net;
+using System.Threading.Tasks;
+using JaldeLio.RDP.Client.Updater.Enums;
+using JaldeLio.RDP.Client.Updater.General;
+
+#endregion
+
+namespace JaldeLio.RDP.Client.Updater.Core
+{
+    public class ClientUpdater : IClientUpdater
+    {
+        public enum UpdateStatuses
+        {
+            Failed,
+            Restart,
+            Success
+        }
+
+        public async Task<Result<UpdateStatuses>> RunAsync(UpdateParameters parameters)
+        {
+            try
+            {
+                var directoryResult = CreateDirectory(parameters);
+                if (directoryResult.Item != UpdateStatuses.Success) return directoryResult;
+
+                KillRunningApplications(parameters.InstallDirectory);
+
+                var downloaded = await DownloadAsync(parameters);
+                if (!downloaded.Success) return new Result<UpdateStatuses>(downloaded.Error);
+
+                var unziped = ExtractZip(parameters);
+                if (!unziped.Success) return new Result<UpdateStatuses>(unziped.Error);
+
+                var shortcut = Shortcut.FindInstall(out _, "JaldeLio.RDP.Client.Launcher.exe");
+                if (string.IsNullOrEmpty(shortcut))
+                    Shortcut.Create(parameters.GetLauncher(), "JaldeLio RDP", "JaldeLio");
+
+                return new Result<UpdateStatuses>(UpdateStatuses.Success);
+            }
+            catch (Exception ex)
+            {
+                return new Result<UpdateStatuses>(ex);
+            }
+        }
+
+        private Result<UpdateStatuses> CreateDirectory(UpdateParameters parameters)
+        {
+            try
+            {
+                if (!Directory.Exists(parameters.InstallDirectory))
+                {
+                    Directory.CreateDirectory(parameters.InstallDirectory);
+                }
+
+                if (!PathUtility.HasWritePermission(parameters.InstallDirectory))
+                {
+                    if (!PathUtility.SetWritePermissions(parameters.InstallDirectory, "USERS"))
+                    {
+                        return new Result<UpdateStatuses>(UpdateStatuses.Restart);
+                    }
+                }
+
+                return new Result<UpdateStatuses>(UpdateStatuses.Success);
+            }
+            catch (UnauthorizedAccessException)
+            {
+                return new Result<UpdateStatuses>(UpdateStatuses.Restart);
+            }
+            catch (Exception ex)
+            {
+                return new Result<UpdateStatuses>(ex);
+            }
+        }
+
+        private bool KillRunningApplications(string path)
+        {
+            try
+            {
+                var running = Process.GetCurrentProcess();
+                var processes = Directory.GetFiles(path, "*.exe", SearchOption.AllDirectories);
+                foreach (var process in processes)
+                {
+                    var processName = Path.GetFileNameWithoutExtension(process);
+                    var foundProcesses = Process.GetProcessesByName(processName);
+                    foreach (var instance in foundProcesses)
+                    {
+                        if (instance.Id == running.Id) continue;
+                        if (instance.MainModule?.FileName?.StartsWith(path) == true)
+                        {
+                            instance.Kill();
+                        }
+                    }
+                }
+
+                return true;
+            }
+            catch (Exception ex)
+            {
+                Debug.WriteLine(ex.ToString());
+                return false;
+            }
+        }
+
+        private async Task<IResult> DownloadAsync(UpdateParameters parameters)
+        {
+            try
+            {
+                var osArchitecture = Environment.Is64BitOperatingSystem ? Architectures.x64 : Architectures.x86;
+                var url = GetBaseUrl() + "api/Client/DownloadUpdate/?uniqueId={0}&currentVersion={1}&updateType={2}&osArchitecture={3}";
+                url = string.Format(url, WebUtility.UrlEncode(parameters.DeviceId),
+                    WebUtility.UrlEncode(parameters.CurrentVersion), (int)UpdateTypes.Client, (int)osArchitecture);
+
+                var zipFile = parameters.GetDownloadZipFile();
+                if (File.Exists(zipFile))
+                {
+                    File.Delete(zipFile);
+                }
+
+                using (var client = new WebClient())
+                {
+                    await client.DownloadFileTaskAsync(url, zipFile);
+                }
+
+                return new Result();
+            }
+            catch (Exception ex)
+            {
+                return new Result(ex);
+            }
+        }
+
+        private IResult ExtractZip(UpdateParameters parameters)
+        {
+            try
+            {
+                var file = parameters.GetDownloadZipFile();
+                var baseDirectory = Path.GetFullPath(parameters.InstallDirectory);
+                if (!baseDirectory.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                {
+                    baseDirectory += Path.DirectorySeparatorChar;
+                }
+
+                using (var archive = ZipFile.OpenRead(file))
+                {
+                    foreach (var entry in archive.Entries)
+                    {
+                        var entryPath = Path.GetFullPath(Path.Combine(baseDirectory, entry.FullName));
+                        if (!entryPath.StartsWith(baseDirectory, StringComparison.OrdinalIgnoreCase))
+                        {
+                            throw new InvalidDataException(
+                                $"Archive entry '{entry.FullName}' resolves outside of the install directory.");
+                        }
+
+                        if (entry.FullName.EndsWith("/"))
+                        {
+                            Directory.CreateDirectory(entryPath);
+                        }
+                        else
+                        {
+                            entry.ExtractToFile(entryPath, true);
+                        }
+                    }
+                }
+
+                if (File.Exists(file))
+                {
+                    File.Delete(file);
+                }
+
+                return new Result();
+            }
+            catch (Exception ex)
+            {
+                return new Result(ex);
+            }
+        }
+
+        private string GetBaseUrl()
+        {
+            return "https://updates.example/";
+        }
+    }
+}
