@@ -183,7 +183,7 @@ namespace JaldeLio.RDP.Client.Updater.Core
 
         private string GetBaseUrl()
         {
-            return "https://updates.example/";
+            return Environment.GetEnvironmentVariable("JALDELIO_UPDATE_URL") ?? "https://updates.example/";
         }
     }
 }

@@ -1,0 +1,59 @@
+// Stand-in for the update server: answers api/Client/DownloadUpdate/ with the client package,
+// zipped on each request from a release folder, or a package file served as it is.
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Net;
+
+namespace JaldeLio.RDP.Client.Updater.Stubs
+{
+    public static class UpdateServer
+    {
+        /// <summary>
+        /// Arguments: release folder (or package file), port on 127.0.0.1.
+        /// </summary>
+        public static void Main(string[] args)
+        {
+            var listener = new HttpListener();
+            listener.Prefixes.Add($"http://127.0.0.1:{args[1]}/");
+            listener.Start();
+            while (true)
+            {
+                var context = listener.GetContext();
+                Console.WriteLine(context.Request.Url.Query);
+                if (context.Request.Url.AbsolutePath == "/api/Client/DownloadUpdate/")
+                {
+                    context.Response.OutputStream.Write(GetPackage(args[0]));
+                }
+                else
+                {
+                    context.Response.StatusCode = 404;
+                }
+                context.Response.Close();
+            }
+        }
+
+        private static byte[] GetPackage(string release)
+        {
+            if (!Directory.Exists(release))
+            {
+                return File.ReadAllBytes(release);
+            }
+
+            var package = new MemoryStream();
+            using (var zip = new ZipArchive(package, ZipArchiveMode.Create, true))
+            {
+                // Folder entries first: the updater makes folders only from such entries.
+                foreach (var folder in Directory.GetDirectories(release, "*", SearchOption.AllDirectories))
+                {
+                    zip.CreateEntry(Path.GetRelativePath(release, folder) + "/");
+                }
+                foreach (var file in Directory.GetFiles(release, "*", SearchOption.AllDirectories))
+                {
+                    zip.CreateEntryFromFile(file, Path.GetRelativePath(release, file));
+                }
+            }
+            return package.ToArray();
+        }
+    }
+}
