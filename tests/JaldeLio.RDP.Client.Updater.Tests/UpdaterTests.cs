@@ -15,7 +15,7 @@ namespace JaldeLio.RDP.Client.Updater.Tests
     /// Runs the built updater against the update-server stand-in, with HOME (and so the desktop)
     /// in a temporary folder.
     /// </summary>
-    public class UpdaterTests
+    public class UpdaterTests : IDisposable
     {
         private readonly string root = Directory.CreateTempSubdirectory().FullName;
         private readonly string desktop;
@@ -24,6 +24,11 @@ namespace JaldeLio.RDP.Client.Updater.Tests
         {
             Environment.SetEnvironmentVariable("HOME", root);
             desktop = Directory.CreateDirectory(Path.Combine(root, "Desktop")).FullName;
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(root, true);
         }
 
         private string Folder(string name, params string[] files)
