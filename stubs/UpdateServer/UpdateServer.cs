@@ -14,16 +14,26 @@ namespace JaldeLio.RDP.Client.Updater.Stubs
         /// </summary>
         public static void Main(string[] args)
         {
+            Serve(Start(args[1]), args[0]);
+        }
+
+        public static HttpListener Start(string port)
+        {
             var listener = new HttpListener();
-            listener.Prefixes.Add($"http://127.0.0.1:{args[1]}/");
+            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
             listener.Start();
+            return listener;
+        }
+
+        public static void Serve(HttpListener listener, string release)
+        {
             while (true)
             {
                 var context = listener.GetContext();
                 Console.WriteLine(context.Request.Url.Query);
                 if (context.Request.Url.AbsolutePath == "/api/Client/DownloadUpdate/")
                 {
-                    context.Response.OutputStream.Write(GetPackage(args[0]));
+                    context.Response.OutputStream.Write(GetPackage(release));
                 }
                 else
                 {

@@ -53,8 +53,8 @@ namespace JaldeLio.RDP.Client.Updater.Tests
             probe.Start();
             var port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            new Thread(() => UpdateServer.Main(new[] { release, port.ToString() })) { IsBackground = true }.Start();
-            SpinWait.SpinUntil(() => { try { new TcpClient("127.0.0.1", port).Dispose(); return true; } catch (SocketException) { return false; } }, 5000);
+            var listener = UpdateServer.Start(port.ToString());
+            new Thread(() => UpdateServer.Serve(listener, release)) { IsBackground = true }.Start();
             return $"http://127.0.0.1:{port}/";
         }
 
