@@ -91,9 +91,17 @@ namespace JaldeLio.RDP.Client.Updater.Core
                     foreach (var instance in foundProcesses)
                     {
                         if (instance.Id == running.Id) continue;
-                        if (instance.MainModule?.FileName?.StartsWith(path) == true)
+                        try
                         {
-                            instance.Kill();
+                            if (instance.MainModule?.FileName?.StartsWith(path) == true)
+                            {
+                                instance.Kill();
+                                instance.WaitForExit();
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            Debug.WriteLine(ex.ToString());
                         }
                     }
                 }
@@ -163,6 +171,7 @@ namespace JaldeLio.RDP.Client.Updater.Core
                         }
                         else
                         {
+                            Directory.CreateDirectory(Path.GetDirectoryName(entryPath));
                             entry.ExtractToFile(entryPath, true);
                         }
                     }

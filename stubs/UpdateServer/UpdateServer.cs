@@ -53,11 +53,6 @@ namespace JaldeLio.RDP.Client.Updater.Stubs
             var package = new MemoryStream();
             using (var zip = new ZipArchive(package, ZipArchiveMode.Create, true))
             {
-                // Folder entries first: the updater makes folders only from such entries.
-                foreach (var folder in Directory.GetDirectories(release, "*", SearchOption.AllDirectories))
-                {
-                    zip.CreateEntry(Path.GetRelativePath(release, folder) + "/");
-                }
                 foreach (var file in Directory.GetFiles(release, "*", SearchOption.AllDirectories))
                 {
                     zip.CreateEntryFromFile(file, Path.GetRelativePath(release, file));
