@@ -82,15 +82,15 @@ namespace JaldeLio.RDP.Client.Updater.Core
         {
             try
             {
-                var running = Process.GetCurrentProcess();
-                var processes = Directory.GetFiles(path, "*.exe", SearchOption.AllDirectories);
-                foreach (var process in processes)
+                var current = Process.GetCurrentProcess();
+                var executables = Directory.GetFiles(path, "*.exe", SearchOption.AllDirectories);
+                foreach (var executable in executables)
                 {
-                    var processName = Path.GetFileNameWithoutExtension(process);
+                    var processName = Path.GetFileNameWithoutExtension(executable);
                     var foundProcesses = Process.GetProcessesByName(processName);
                     foreach (var instance in foundProcesses)
                     {
-                        if (instance.Id == running.Id) continue;
+                        if (instance.Id == current.Id) continue;
                         try
                         {
                             if (instance.MainModule?.FileName?.StartsWith(path) == true)
