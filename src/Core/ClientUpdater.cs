@@ -37,8 +37,8 @@ namespace JaldeLio.RDP.Client.Updater.Core
                 var unziped = ExtractZip(parameters);
                 if (!unziped.Success) return new Result<UpdateStatuses>(unziped.Error);
 
-                var shortcut = Shortcut.FindInstall(out _, "JaldeLio.RDP.Client.Launcher.exe");
-                if (string.IsNullOrEmpty(shortcut))
+                var launcherDirectory = Shortcut.FindInstall(out _, UpdateParameters.LAUNCHER_EXE);
+                if (string.IsNullOrEmpty(launcherDirectory))
                     Shortcut.Create(parameters.GetLauncher(), "JaldeLio RDP", "JaldeLio");
 
                 return new Result<UpdateStatuses>(UpdateStatuses.Success);
