@@ -34,8 +34,8 @@ namespace JaldeLio.RDP.Client.Updater.Core
                 var downloaded = await DownloadAsync(parameters);
                 if (!downloaded.Success) return new Result<UpdateStatuses>(downloaded.Error);
 
-                var unziped = ExtractZip(parameters);
-                if (!unziped.Success) return new Result<UpdateStatuses>(unziped.Error);
+                var extracted = ExtractZip(parameters);
+                if (!extracted.Success) return new Result<UpdateStatuses>(extracted.Error);
 
                 var launcherDirectory = Shortcut.FindInstall(out _, UpdateParameters.LAUNCHER_EXE);
                 if (string.IsNullOrEmpty(launcherDirectory))
