@@ -136,8 +136,7 @@ namespace JaldeLio.RDP.Client.Updater.Core
                 {
                     // Default folder under the common application data path, with a trailing
                     // separator.
-                    var programPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\Programs\\JaldeLio\\";
-                    return programPath;
+                    return Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\Programs\\JaldeLio\\";
                 }
             }
         }
