@@ -37,7 +37,7 @@ namespace JaldeLio.RDP.Client.Updater.Tests
             foreach (var file in files)
             {
                 File.WriteAllText(Path.Combine(folder, file), "#!/bin/sh\ntouch \"$(dirname \"$0\")/launched\"\n");
-                File.SetUnixFileMode(Path.Combine(folder, file), (UnixFileMode)0x1ED);
+                File.SetUnixFileMode(Path.Combine(folder, file), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
             }
             return folder;
         }
